@@ -186,6 +186,9 @@ namespace DownloadFTP
             arguments = ParseArguments(CommandLine);
 
 
+            // --verbose on the command line also shows the settings file read below.
+            argVerbose = arguments.ContainsKey("--verbose");
+
             // if there is a settings file, read it in.
             if (arguments.ContainsKey("--SettingsFile"))
             {
@@ -575,10 +578,10 @@ namespace DownloadFTP
                 }
             }
 
-            string server = ftpuri.Authority;
+            string server = ftpuri.Host;
             string fileName = ftpuri.PathAndQuery;
 
-            using (var client = new FtpClient(server, argFTP_username, argFTP_password))
+            using (var client = new FtpClient(server, argFTP_username, argFTP_password, ftpuri.Port))
             {
                 try
                 {
