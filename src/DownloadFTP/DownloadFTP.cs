@@ -535,7 +535,21 @@ namespace DownloadFTP
                     }
                     else
                     {
-                        argEmailErrorBody = DateTime.Now.ToString("g") + " ERROR downloading:[FILE]";
+                        argEmailErrorBody = DateTime.Now.ToString("g") + " ERROR downloading:[ERROR]";
+                    }
+
+                    // EmailSuccessBody
+                    if (arguments.ContainsKey("--EmailSuccessBody"))
+                    {
+                        argEmailSuccessBody = arguments["--EmailSuccessBody"].Trim('"');
+                        if (argVerbose == true)
+                        {
+                            ConsoleOut("--EmailSuccessBody= " + argEmailSuccessBody);
+                        }
+                    }
+                    else
+                    {
+                        argEmailSuccessBody = "Success!";
                     }
 
                     // set up email.
@@ -543,7 +557,7 @@ namespace DownloadFTP
 
                     Smtp_Server.UseDefaultCredentials = false;
                     Smtp_Server.Credentials = new NetworkCredential(argEmailUserName, argEmailUserPassword);
-                    Smtp_Server.Port = 587;
+                    Smtp_Server.Port = argEmailPort;
                     Smtp_Server.EnableSsl = true;
                     Smtp_Server.Host = argEmailHostServer;
 
@@ -610,6 +624,15 @@ namespace DownloadFTP
                     // log success if active
                     writeToLog(DateTime.Now.ToString("g") + " Success! File " + argFTP_url + " downloaded to " + argLocal_path);
                     Environment.ExitCode = 0;
+
+                    // send the success email if wanted, the success message standing for [ERROR].
+                    if (argEmailOnSuccess == true)
+                    {
+                        string successDetails = "Success! File " + argFTP_url + " downloaded to " + argLocal_path;
+                        emailMessage.Subject = ReplaceTokenArguments(arguments, argEmailSuccessSubject, successDetails);
+                        emailMessage.Body = ReplaceTokenArguments(arguments, argEmailSuccessBody, successDetails);
+                        Environment.ExitCode = (int)EmailResult(Smtp_Server, emailMessage);
+                    }
                     return;
                 }
                 catch (FtpException errs)
