@@ -300,6 +300,15 @@ namespace DownloadFTP
                 }
             }
 
+            if (arguments.ContainsKey("--LOGFileFormat"))
+            {
+                argLogFileFormat = arguments["--LOGFileFormat"].Trim('"');
+                if (argVerbose == true)
+                {
+                    ConsoleOut("--LOGFileFormat= " + argLogFileFormat);
+                }
+            }
+
             // now that we have all the settings in place, carry on to process the copy.
             if (arguments.ContainsKey("--FTPURL"))
             {
@@ -794,7 +803,8 @@ namespace DownloadFTP
             {
                 try
                 {
-                    oLogFile.Append( DateTime.Now.ToString("g") + " : " + a);
+                    // with --LOGFileFormat the entry is the format with its tokens replaced, the message standing for [ERROR].
+                    oLogFile.Append( DateTime.Now.ToString("g") + " : " + (argLogFileFormat == "" ? a : ReplaceTokenArguments(arguments, argLogFileFormat, a)));
                     logWaitCount = 0;
                 }
                 // If something goes wrong trying to write to the log file, don't really care (well we do but cant do anything about it, so just move on)
