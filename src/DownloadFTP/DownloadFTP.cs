@@ -602,7 +602,7 @@ namespace DownloadFTP
             }
 
             string server = ftpuri.Host;
-            string fileName = ftpuri.PathAndQuery;
+            string fileName = Uri.UnescapeDataString(ftpuri.PathAndQuery);
 
             using (var client = new FtpClient(server, argFTP_username, argFTP_password, ftpuri.Port))
             {
@@ -887,15 +887,15 @@ namespace DownloadFTP
                 if (newArg.Trim().StartsWith("--"))
                 {
                     // Split the arguments based on the equal sign
-                    string[] Split = newArg.Split(new char[] { '=' });
+                    string[] Split = newArg.Split(new char[] { '=' }, 2);
                     if (Split.Length == 2)
                     {
                         // Dictionary value conveniently gives us default behaviour of replacing args on duplicate.
-                        args[Split[0]] = Split[1];
+                        args[Split[0].Trim()] = Split[1];
                     }
                     else
                     {
-                        args[newArg] = null;
+                        args[newArg.Trim()] = null;
                     }
                 }
             }

@@ -74,17 +74,19 @@ namespace DownloadFTP.Tests
         }
 
         [Theory]
-        [InlineData("ftp://")]
-        [InlineData("")]
-        public void DownloadsFileFromUrlWithPort(string prefix)
+        [InlineData("ftp://", "report.txt", "out.txt")]
+        [InlineData("", "report.txt", "out.txt")]
+        [InlineData("ftp://", "two words.txt", "out.txt")]
+        [InlineData("ftp://", "report.txt", "out=1.txt")]
+        public void DownloadsFileFromUrlWithPort(string prefix, string file, string local)
         {
-            string url = prefix + "127.0.0.1:" + servers.FtpPort + "/report.txt";
+            string url = prefix + "127.0.0.1:" + servers.FtpPort + "/" + file;
 
-            var run = Run("--FTPURL=" + url, "--FTPusername=demo", "--FTPpassword=secret", "--LOCALURL=out.txt");
+            var run = Run("--FTPURL=" + url, "--FTPusername=demo", "--FTPpassword=secret", "--LOCALURL=" + local);
 
             Assert.Equal(0, run.Code);
-            Assert.Contains("Success! File " + url + " downloaded to out.txt", run.Out);
-            Assert.Equal(Servers.Report, File.ReadAllText(Local("out.txt")));
+            Assert.Contains("Success! File " + url + " downloaded to " + local, run.Out);
+            Assert.Equal(Servers.Report, File.ReadAllText(Local(local)));
         }
 
         [Theory]

@@ -28,6 +28,7 @@ namespace DownloadFTP.Tests
         {
             string ftpFolder = Directory.CreateDirectory(Path.Combine(Root, "ftp")).FullName;
             File.WriteAllText(Path.Combine(ftpFolder, "report.txt"), Report);
+            File.WriteAllText(Path.Combine(ftpFolder, "two words.txt"), Report);
 
             string keyFile = Path.Combine(Root, "key.pem");
             using (RSA key = RSA.Create(2048))
