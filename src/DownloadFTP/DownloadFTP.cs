@@ -211,9 +211,8 @@ namespace DownloadFTP
                     CommandLine = File.ReadAllLines(argSettingsFile);
                 }
 
-                catch (Exception errs)
+                catch (Exception ex)
                 {
-                    Exception ex = errs;
                     ErrorOut("Error reading settings file " + argSettingsFile + " " + ex.Message);
                     return;
                 }
@@ -583,18 +582,16 @@ namespace DownloadFTP
             {
                 ftpuri = new Uri(argFTP_url);
             }
-            catch (Exception errs)
+            catch (Exception)
             {
-                Exception ex = errs;
                 try
                 {
                     // v 1.31 allow URL without ftp:// prefix for convienience so this works
                     // with other programs defaults.
                     ftpuri = new Uri("ftp://" + argFTP_url);
                 }
-                catch (Exception exx)
+                catch (Exception)
                 {
-                    Exception ey = exx;
                     ErrorOut("ERROR: Bad ftp URI! --FTPURL");
                     Environment.ExitCode = 2;
                     return;
@@ -653,9 +650,8 @@ namespace DownloadFTP
                     return;
                 }
 
-                catch (Exception errs)
+                catch (Exception ex)
                 {
-                    Exception ex = errs;
                     // log an error
                     string fileDetails = "File download failed unknown - " + argFTP_url + " " + ex.Message;
                     writeToLog(DateTime.Now.ToString("g") + " " + fileDetails + "\r\n");
@@ -715,9 +711,8 @@ namespace DownloadFTP
                 theClient.Send(theEmail);
             }
 
-            catch (Exception errs)
+            catch (Exception ex)
             {
-                Exception ex = errs;
                 Console.WriteLine("EMAIl Error: " + ex.Message);
 
                 return 5;
@@ -748,9 +743,8 @@ namespace DownloadFTP
                 {
                     File.AppendAllText(argErrOutFile, DateTime.Now.ToString("g") + " : " + a + "\r\n");
                 }
-                catch (Exception errs)
+                catch (Exception ex)
                 {
-                    Exception ex = errs;
                     Console.WriteLine("Error appending to error file " + argErrOutFile + " " + ex.Message);
                     // continue to complete program.
                 }
@@ -808,9 +802,8 @@ namespace DownloadFTP
                     logWaitCount = 0;
                 }
                 // If something goes wrong trying to write to the log file, don't really care (well we do but cant do anything about it, so just move on)
-                catch (Exception errs)
+                catch (Exception ex)
                 {
-                    Exception ex = errs;
                     logWaitCount += 1;
                     errMessage = ex.Message;
                     System.Threading.Thread.Sleep(1000);
