@@ -637,7 +637,7 @@ namespace DownloadFTP
                         string successDetails = "Success! File " + argFTP_url + " downloaded to " + argLocal_path;
                         emailMessage.Subject = ReplaceTokenArguments(arguments, argEmailSuccessSubject, successDetails);
                         emailMessage.Body = ReplaceTokenArguments(arguments, argEmailSuccessBody, successDetails);
-                        Environment.ExitCode = (int)EmailResult(Smtp_Server, emailMessage);
+                        Environment.ExitCode = EmailResult(Smtp_Server, emailMessage);
                     }
                     return;
                 }
@@ -704,7 +704,7 @@ namespace DownloadFTP
             Console.WriteLine("EMAIL_ERROR = 5");
         }
 
-        private static object EmailResult(SmtpClient theClient, MailMessage theEmail)
+        private static int EmailResult(SmtpClient theClient, MailMessage theEmail)
         {
             try
             {
@@ -764,7 +764,7 @@ namespace DownloadFTP
                 argEmailErrorBody = ReplaceTokenArguments(arguments, argEmailErrorBody, a);
                 emailMessage.Body = argEmailErrorBody;
 
-                if (!Equals(EmailResult(Smtp_Server, emailMessage), 0))
+                if (EmailResult(Smtp_Server, emailMessage) != 0)
                 {
                     Environment.ExitCode = 8;
                     return;
