@@ -72,13 +72,13 @@ namespace DownloadFTP
         private string _path;
         private long _MaxLines;
 
-        public LogFile(string a)
+        public LogFile(string path)
         {
             _path = "";
             _MaxLines = 1000;
-            _path = a;
+            _path = path;
             // if the log file doesnt exist, create it.
-            if (!File.Exists(a))
+            if (!File.Exists(path))
             {
                 File.CreateText(_path).Dispose();
             }
@@ -92,11 +92,11 @@ namespace DownloadFTP
             }
         }
 
-        public void Append(string a)
+        public void Append(string line)
         {
             if (File.Exists(_path))
             {
-                File.AppendAllText(_path, a + "\r\n");
+                File.AppendAllText(_path, line + "\r\n");
             }
             // after writing to log, see if we need to trim excess lines
             trimFile();
@@ -104,20 +104,20 @@ namespace DownloadFTP
 
         private  void trimFile()
         {
-            string[] da = File.ReadAllLines(_path);
-            long fileLen = da.Count();
+            string[] lines = File.ReadAllLines(_path);
+            long fileLen = lines.Count();
 
             if (fileLen > _MaxLines)
             {
                 int skipFileLen = (int)(fileLen - _MaxLines);
 
-                List<string> tda = da.ToList();
+                List<string> keptLines = lines.ToList();
 
                 // delete the n elemnts from front.
-                tda.RemoveRange(0, skipFileLen);
+                keptLines.RemoveRange(0, skipFileLen);
 
                 // write back to file
-                File.WriteAllLines(_path, tda.ToArray());
+                File.WriteAllLines(_path, keptLines.ToArray());
             }
         }
     }
@@ -721,27 +721,27 @@ namespace DownloadFTP
             return 0;
         }
 
-        private static void ConsoleOut(string a)
+        private static void ConsoleOut(string message)
         {
-            Console.WriteLine(a);
+            Console.WriteLine(message);
 
             // do the optional log file...
             if(doConsoleOutFile == true)
             {
-                File.AppendAllText(argConsoleOutFile, a+"\r\n");
+                File.AppendAllText(argConsoleOutFile, message+"\r\n");
             }
         }
 
-        private static void ErrorOut(string a)
+        private static void ErrorOut(string message)
         {
 
-            Console.Error.WriteLine(a);
+            Console.Error.WriteLine(message);
             // do the optional error log file...
             if (doErrOutFile == true)
             {
                 try
                 {
-                    File.AppendAllText(argErrOutFile, DateTime.Now.ToString("g") + " : " + a + "\r\n");
+                    File.AppendAllText(argErrOutFile, DateTime.Now.ToString("g") + " : " + message + "\r\n");
                 }
                 catch (Exception ex)
                 {
@@ -757,11 +757,11 @@ namespace DownloadFTP
                 // fixup email subject + body etc
 
                 // replace Arg tokens and 'errorToken' with argument
-                argEmailErrorSubject = ReplaceTokenArguments(arguments, argEmailErrorSubject, a);
+                argEmailErrorSubject = ReplaceTokenArguments(arguments, argEmailErrorSubject, message);
                 emailMessage.Subject = argEmailErrorSubject;
 
                 // replace Arg tokens and 'errorToken' with argument
-                argEmailErrorBody = ReplaceTokenArguments(arguments, argEmailErrorBody, a);
+                argEmailErrorBody = ReplaceTokenArguments(arguments, argEmailErrorBody, message);
                 emailMessage.Body = argEmailErrorBody;
 
                 if (EmailResult(Smtp_Server, emailMessage) != 0)
@@ -784,7 +784,7 @@ namespace DownloadFTP
             }
         }
 
-        private static void writeToLog(string a)
+        private static void writeToLog(string message)
         {
             // bail if count invalid
             if (logWaitCount > 10)
@@ -798,7 +798,7 @@ namespace DownloadFTP
                 try
                 {
                     // with --LOGFileFormat the entry is the format with its tokens replaced, the message standing for [ERROR].
-                    oLogFile.Append( DateTime.Now.ToString("g") + " : " + (argLogFileFormat == "" ? a : ReplaceTokenArguments(arguments, argLogFileFormat, a)));
+                    oLogFile.Append( DateTime.Now.ToString("g") + " : " + (argLogFileFormat == "" ? message : ReplaceTokenArguments(arguments, argLogFileFormat, message)));
                     logWaitCount = 0;
                 }
                 // If something goes wrong trying to write to the log file, don't really care (well we do but cant do anything about it, so just move on)
@@ -807,7 +807,7 @@ namespace DownloadFTP
                     logWaitCount += 1;
                     errMessage = ex.Message;
                     System.Threading.Thread.Sleep(1000);
-                    writeToLog(a);
+                    writeToLog(message);
                     // continue to complete program.
                 }
             }
