@@ -74,7 +74,6 @@ namespace DownloadFTP
 
         public LogFile(string path)
         {
-            _path = "";
             _MaxLines = 1000;
             _path = path;
             // if the log file doesnt exist, create it.
@@ -868,7 +867,7 @@ namespace DownloadFTP
             return retText;
         }
 
-        private static System.Collections.Generic.Dictionary<string, string> ParseArguments(string[] CommandLine)
+        private static Dictionary<string, string> ParseArguments(string[] CommandLine)
         {
             // version 1.3 Read command line arguments in from the command line in the form --ARGUMENTNAME=ARGUMENT.
 
